@@ -8,6 +8,9 @@ using ErpPos.Models;
 
 namespace ErpPos.Services;
 
+/// <summary>What went wrong in a failed request.</summary>
+public enum ApiErrorKind { Unknown, Server, Network, Timeout }
+
 /// <summary>Error raised by <see cref="ApiClient"/> for failed requests.</summary>
 public sealed class ApiException : Exception
 {
