@@ -131,7 +131,7 @@ public static class PosServerApp
             foreach (var item in r.Items) stock[item.ProductId][r.WarehouseId] -= item.Quantity;
             var sale = new Sale
             {
-                Id = sales.Count + 1, UserId = ((User)ctx.Items["user"]!).Id, WarehouseId = r.WarehouseId, Items = r.Items,
+                Id = sales.Count + 1, UserId = SignedInUserId(ctx), WarehouseId = r.WarehouseId, Items = r.Items,
                 CustomerName = customers.FirstOrDefault(c => c.Id == r.CustomerId)?.Name, CreatedAt = DateTime.UtcNow,
                 Total = r.Items.Sum(x => x.Quantity * x.UnitPrice)
             };
@@ -142,8 +142,11 @@ public static class PosServerApp
         });
 
         app.MapGet("/api/sales", (HttpContext ctx, int? mine, [FromQuery(Name = "payment_status")] string? status, [FromQuery(Name = "per_page")] int? perPage) =>
-            Page(sales.Where(s => (mine != 1 || s.UserId == ((User)ctx.Items["user"]!).Id) && (status == null || s.PaymentStatus == status))
-                .OrderByDescending(s => s.Id), perPage));
+        {
+            var me = SignedInUserId(ctx);
+            return Page(sales.Where(s => (mine != 1 || s.UserId == me) && (status == null || s.PaymentStatus == status))
+                .OrderByDescending(s => s.Id), perPage);
+        });
 
         app.MapPost("/api/sales/{id:long}/payments", (long id, RecordPaymentRequest r) =>
         {
@@ -195,6 +198,8 @@ public static class PosServerApp
             $"Total {sale.Total:0.00}", $"Paid {sale.Paid:0.00}", $"Due {sale.Due:0.00}"
         ];
     }
+
+    private static long SignedInUserId(HttpContext ctx) => ((User)ctx.Items["user"]!).Id;
 
     private static bool Matches(string? search, params string?[] fields)
         => string.IsNullOrEmpty(search) || fields.Any(f => f?.Contains(search, StringComparison.OrdinalIgnoreCase) == true);
