@@ -57,7 +57,8 @@ public sealed class ApiClient
     public ApiClient(string baseUrl, string? token = null)
     {
         // Trimming the trailing slash lets image URLs be built as BaseUrl + "/storage/…" without a
-        // doubled slash.
+        // doubled slash. The base address gets it back, so relative request paths keep a path in the
+        // server URL.
         BaseUrl = baseUrl.TrimEnd('/');
         var handler = new HttpClientHandler
         {
@@ -66,7 +67,7 @@ public sealed class ApiClient
         };
         _http = new HttpClient(handler)
         {
-            BaseAddress = new Uri(BaseUrl),
+            BaseAddress = new Uri(BaseUrl + "/"),
             Timeout = TimeSpan.FromSeconds(30)
         };
         _http.DefaultRequestHeaders.Add("Accept", "application/json");
@@ -208,7 +209,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var resp = await _http.GetAsync($"/api/sales/{saleId}/invoice-pdf");
+            using var resp = await _http.GetAsync($"api/sales/{saleId}/invoice-pdf");
             // ReadOrThrow always throws on a non-success status, so only a success reaches the
             // byte read.
             if (!resp.IsSuccessStatusCode) await ReadOrThrow(resp);
@@ -223,7 +224,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var resp = await _http.GetAsync($"/api/sales/{saleId}/invoice-html");
+            using var resp = await _http.GetAsync($"api/sales/{saleId}/invoice-html");
             if (!resp.IsSuccessStatusCode) await ReadOrThrow(resp);
             return await resp.Content.ReadAsStringAsync();
         }
@@ -289,7 +290,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var resp = await _http.GetAsync(path);
+            using var resp = await _http.GetAsync(path.TrimStart('/'));
             // ReadOrThrow runs inside the try, so its ApiException passes the catches untouched
             // and only transport failures are rewrapped.
             return await ReadOrThrow(resp);
@@ -302,7 +303,7 @@ public sealed class ApiClient
     {
         try
         {
-            using var resp = await _http.PostAsJsonAsync(path, body);
+            using var resp = await _http.PostAsJsonAsync(path.TrimStart('/'), body);
             var raw = await ReadOrThrow(resp);
             return Deserialize<T>(raw);
         }

@@ -52,12 +52,20 @@ public static class PosServerApp
         var returns = 0;
         var gate = new SemaphoreSlim(1);
 
+        // A PathBase setting (e.g. --PathBase /pos) serves everything under that path only, as behind a proxy.
+        var pathBase = new PathString(app.Configuration["PathBase"]);
+        app.UsePathBase(pathBase);
         // One request at a time over the in-memory data; /api/ routes but the two public ones need a token.
         app.Use(async (ctx, next) =>
         {
             await gate.WaitAsync();
             try
             {
+                if (ctx.Request.PathBase != pathBase)
+                {
+                    ctx.Response.StatusCode = 404;
+                    return;
+                }
                 var path = ctx.Request.Path.Value ?? "";
                 if (path.StartsWith("/api/") && path is not ("/api/auth/login" or "/api/pos/login-background"))
                 {
@@ -75,6 +83,7 @@ public static class PosServerApp
             finally { gate.Release(); }
         });
         app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(storage), RequestPath = "/storage" });
+        app.UseRouting();
 
         app.MapPost("/api/auth/login", (LoginRequest r) =>
         {
@@ -90,7 +99,7 @@ public static class PosServerApp
         });
 
         app.MapGet("/api/pos/login-background", (HttpRequest req) =>
-            new { url = app.Configuration["LoginBackground"] is { Length: > 0 } file ? $"{req.Scheme}://{req.Host}/storage/{file}" : null });
+            new { url = app.Configuration["LoginBackground"] is { Length: > 0 } file ? $"{req.Scheme}://{req.Host}{req.PathBase}/storage/{file}" : null });
 
         app.MapGet("/api/products", ([FromQuery(Name = "per_page")] int? perPage, string? search, [FromQuery(Name = "warehouse_id")] long? warehouseId) =>
             Page(products.Where(p => Matches(search, p.Name, p.Sku, p.Barcode)).Select(p => WithStock(p, warehouseId)), perPage));

@@ -51,6 +51,11 @@ public class ApiTests(PosServerFixture pos)
         var ex = await Assert.ThrowsAsync<ApiException>(() => new ApiClient(pos.Url).LoginAsync("cashier@erppos.test", "wrong"));
         Assert.Equal((422, ApiErrorKind.Server), (ex.StatusCode, ex.Kind));
         Assert.Equal("These credentials do not match our records.", ex.FlattenedValidation);
+
+        // A server URL with a path keeps that path on every call.
+        await using var proxied = PosServerApp.Build(["--urls", "http://127.0.0.1:0", "--PathBase", "/pos"]);
+        await proxied.StartAsync();
+        Assert.Equal("Casey Cashier", (await new ApiClient(proxied.Urls.First() + "/pos/").LoginAsync("cashier@erppos.test", "secret123")).User.Name);
     }
 
     [Fact]
