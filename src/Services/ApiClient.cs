@@ -340,13 +340,13 @@ public sealed class ApiClient
                     // list under that field name.
                     if (prop.Value.ValueKind == JsonValueKind.Array)
                         foreach (var s in prop.Value.EnumerateArray())
-                            if (s.GetString() is { } str) list.Add(str);
+                            if (s.ValueKind == JsonValueKind.String) list.Add(s.GetString()!);
                     dict[prop.Name] = list;
                 }
                 validation = dict;
             }
         }
-        catch (JsonException) { /* keep generic message */ }
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { /* keep generic message */ }
 
         throw new ApiException(msg, ApiErrorKind.Server, (int)resp.StatusCode, validation);
     }
