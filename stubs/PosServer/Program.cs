@@ -58,14 +58,14 @@ public static class PosServerApp
         // One request at a time over the in-memory data; /api/ routes but the two public ones need a token.
         app.Use(async (ctx, next) =>
         {
+            if (ctx.Request.PathBase != pathBase)
+            {
+                ctx.Response.StatusCode = 404;
+                return;
+            }
             await gate.WaitAsync();
             try
             {
-                if (ctx.Request.PathBase != pathBase)
-                {
-                    ctx.Response.StatusCode = 404;
-                    return;
-                }
                 var path = ctx.Request.Path.Value ?? "";
                 if (path.StartsWith("/api/") && path is not ("/api/auth/login" or "/api/pos/login-background"))
                 {
