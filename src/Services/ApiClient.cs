@@ -108,10 +108,10 @@ public sealed class ApiClient
             {
                 // A path that already starts with "http" is kept as an absolute URL; otherwise
                 // "/products/a.jpg" becomes "{BaseUrl}/storage/products/a.jpg".
-                var path2 = p.Image.TrimStart('/');
-                p.ImageUrl = path2.StartsWith("http", StringComparison.OrdinalIgnoreCase)
-                    ? path2
-                    : $"{BaseUrl}/storage/{path2}";
+                var imagePath = p.Image.TrimStart('/');
+                p.ImageUrl = imagePath.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                    ? imagePath
+                    : $"{BaseUrl}/storage/{imagePath}";
             }
         }
         return products;
