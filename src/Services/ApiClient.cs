@@ -193,13 +193,13 @@ public sealed class ApiClient
     {
         using var doc = JsonDocument.Parse(raw);
         var root = doc.RootElement;
-        if (root.ValueKind == System.Text.Json.JsonValueKind.Object
+        if (root.ValueKind == JsonValueKind.Object
             && root.TryGetProperty("data", out var data)
-            && data.ValueKind == System.Text.Json.JsonValueKind.Array)
+            && data.ValueKind == JsonValueKind.Array)
         {
             return JsonSerializer.Deserialize<List<SaleSummary>>(data.GetRawText(), JsonOpts) ?? new();
         }
-        if (root.ValueKind == System.Text.Json.JsonValueKind.Array)
+        if (root.ValueKind == JsonValueKind.Array)
             return JsonSerializer.Deserialize<List<SaleSummary>>(raw, JsonOpts) ?? new();
         return new();
     }
